@@ -221,9 +221,8 @@ namespace CSProxyHost
                 return false;
             }
 
-            // Reference comparison unless XcodeInfo overloads ==; a freshly built XcodeInfo
-            // matching by reference would be impossible, so without an overload every
-            // Xcode-bearing message tears down and rebuilds the service.
+            // XcodeInfo compares by value, so a message naming the current Xcode keeps the
+            // service and its design servers.
             if (CurrentXcode == xc) {
                 err = null;
                 return true;
