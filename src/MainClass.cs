@@ -216,7 +216,7 @@ namespace CSProxyHost
             try {
                 xc = new XcodeInfo (xcode);
             } catch {
-                LoggingService.LogError (String.Format("Could not create an XcodeInfo for {0}", xcode));
+                LoggingService.LogError ("Could not create an XcodeInfo for {0}", xcode);
                 err = new InvalidXcodeErrorResponse(xcode);
                 return false;
             }
