@@ -228,7 +228,7 @@ namespace CSProxyHost
                 return true;
             }
 
-            LoggingService.LogInfo ("Changing from {0} -> {1}", CurrentXcode == null ? "<null>" : CurrentXcode.AppRoot, xc == null ? "<null>" : xc.AppRoot);
+            LoggingService.LogInfo ("Changing from {0} -> {1}", CurrentXcode == null ? "<null>" : CurrentXcode.AppRoot, xc.AppRoot);
 
             // The old service and native libraries must be released before the new service is
             // installed, or connections and server processes for the previous Xcode stay alive
