@@ -84,9 +84,9 @@ namespace CSProxyHost
                     // Strictly one request, one response, in order; the client must wait for each
                     // reply before sending the next.
                     while (true) {
-                        var message = await (Formatter.DeserializeAsync<CommandRequest>(stream));
+                        var message = await Formatter.DeserializeAsync<CommandRequest>(stream);
                         var response = HandleMessage(message);
-                        await (Formatter.SerializeAsync(response, stream));
+                        await Formatter.SerializeAsync(response, stream);
                     }
                 }
             } catch (Exception e) {
