@@ -127,9 +127,10 @@ namespace CSProxyHost
 
             if (message is FetchConnectionAttributesRequest)
             {
-                var devicesResponse = new FetchConnectionAttributesResponse();
-                devicesResponse.Payload = IPhoneDesignerService.Instance.KnownAttributes.ToArray();
-                return devicesResponse;
+                return new FetchConnectionAttributesResponse
+                {
+                    Payload = IPhoneDesignerService.Instance.KnownAttributes.ToArray()
+                };
             }
 
             if (message is ConvertDocumentRequest)
